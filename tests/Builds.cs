@@ -15,6 +15,8 @@ namespace KeyBox.Tests
     static class Builds
     {
         internal static readonly string Current = typeof(AutoUpdater).Assembly.Location;
+        internal static readonly string Release = Path.Combine(
+            Environment.GetEnvironmentVariable("KEYBOX_RELEASE"), "KeyBox.exe");
         internal static readonly string LogPath = Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.LocalApplicationData), "KeyBox", "update.log");
 
