@@ -10,7 +10,7 @@ static class UpdateHelper
     [STAThread]
     static void Main(string[] args)
     {
-        string target = null, backup = null, staged = null;
+        string target = null, backup = null, copy = null;
         bool replaced = false;
         Process child = null;
         try
@@ -21,9 +21,9 @@ static class UpdateHelper
             if (!String.Equals(Path.GetFileName(target), "KeyBox.exe", StringComparison.OrdinalIgnoreCase)) return;
             var folder = AppDomain.CurrentDomain.BaseDirectory;
             var info = KeyBox.UpdateRules.Parse(File.ReadAllText(Path.Combine(folder, "update.json")));
-            var staged0 = Path.Combine(folder, "KeyBox.exe");
+            var staged = Path.Combine(folder, "KeyBox.exe");
             // The staged build is verified before the installed file is touched.
-            KeyBox.UpdateRules.Verify(staged0, info);
+            KeyBox.UpdateRules.Verify(staged, info);
             try
             {
                 using (var parent = Process.GetProcessById(Int32.Parse(args[0])))
@@ -35,13 +35,13 @@ static class UpdateHelper
             catch (ArgumentException) { }
             // Never reinstalls or downgrades.
             if (AssemblyName.GetAssemblyName(target).Version >= new Version(info.version)) return;
-            staged = target + ".new";
+            copy = target + ".new";
             backup = target + ".previous";
             // The copy sits beside the target so File.Replace works on the same volume. It is
             // verified again after copying.
-            File.Copy(staged0, staged, true);
-            KeyBox.UpdateRules.Verify(staged, info);
-            File.Replace(staged, target, backup, true);
+            File.Copy(staged, copy, true);
+            KeyBox.UpdateRules.Verify(copy, info);
+            File.Replace(copy, target, backup, true);
             replaced = true;
             var ready = Path.Combine(folder, "ready");
             var start = new ProcessStartInfo(target, "/update-ready \"" + ready + "\"");
@@ -96,7 +96,7 @@ static class UpdateHelper
         }
         finally
         {
-            try { if (staged != null) File.Delete(staged); } catch { }
+            try { if (copy != null) File.Delete(copy); } catch { }
             foreach (var name in new[] { "KeyBox.exe", "update.json", "ready" })
                 try { File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name)); } catch { }
         }
