@@ -61,10 +61,10 @@ namespace KeyBox.Tests
 
         internal static bool WaitFor(Func<bool> done, int milliseconds)
         {
-            var timer = Stopwatch.StartNew();
+            var stopwatch = Stopwatch.StartNew();
             while (!done())
             {
-                if (timer.ElapsedMilliseconds > milliseconds) return false;
+                if (stopwatch.ElapsedMilliseconds > milliseconds) return false;
                 Thread.Sleep(100);
             }
             return true;

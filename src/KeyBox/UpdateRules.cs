@@ -126,7 +126,7 @@ namespace KeyBox
                 {
                     var buffer = new byte[16384];
                     var total = 0L;
-                    var timer = System.Diagnostics.Stopwatch.StartNew();
+                    var stopwatch = Stopwatch.StartNew();
                     int read;
                     while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
                     {
@@ -134,7 +134,7 @@ namespace KeyBox
                         // The limit is checked before writing, so at most maximum bytes reach the
                         // file. The 120 s cap bounds the whole transfer, while ReadWriteTimeout
                         // only bounds each read.
-                        if (total > maximum || timer.ElapsedMilliseconds > 120000)
+                        if (total > maximum || stopwatch.ElapsedMilliseconds > 120000)
                             throw new IOException("Update download limit exceeded.");
                         output.Write(buffer, 0, read);
                     }
